@@ -21,6 +21,7 @@ namespace EExUpdater
 		Dictionary<string, string> dicToShortName = new Dictionary<string, string>();
 
 		private int countError;
+		private static readonly string urlFiles = Environment.GetEnvironmentVariable("EEX_UPDATER_URL") ?? "https://downloads.example/files/";
 
 		public Form1()
 		{
@@ -100,7 +101,7 @@ namespace EExUpdater
 			listView1.Items.Clear();
 
 			HttpClient hc = new HttpClient();
-			var response = await hc.GetAsync("https://downloads.example/files/" + appshortname + "/");
+			var response = await hc.GetAsync(urlFiles + appshortname + "/");
 			var listStr = await response.Content.ReadAsStringAsync();
 
 			var result = Regex.Matches(listStr, @"EEx_\d+_\d+.zip", RegexOptions.IgnoreCase);
@@ -142,7 +143,7 @@ namespace EExUpdater
 
 			// ダウンロード
 			HttpClient hc = new HttpClient();
-			var response = await hc.GetAsync("https://downloads.example/files/" + appshortname + "/" + file);
+			var response = await hc.GetAsync(urlFiles + appshortname + "/" + file);
 			var filedata = await response.Content.ReadAsByteArrayAsync();
 
 			// 保存
