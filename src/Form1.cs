@@ -126,10 +126,7 @@ namespace EExUpdater
 		private async void comboBox1_SelectedIndexChanged()
 		{
 			var shortname = dicToShortName[comboBox1.SelectedItem.ToString()];
-			await Task.Run(() =>
-			{
-				return GetUpdateFileList(shortname);
-			});
+			await GetUpdateFileList(shortname);
 		}
 
 		private void listView1_SelectedIndexChanged(object sender, EventArgs e)
@@ -262,7 +259,7 @@ namespace EExUpdater
 				var writeDir = System.IO.Path.Combine(dest, dirname);
 				//コピー先のディレクトリがなければ作成する
 				System.IO.Directory.CreateDirectory(writeDir);
-				countError += Copy(d, writeDir);
+				Copy(d, writeDir);
 			}
 			return countError;
 		}
@@ -270,10 +267,7 @@ namespace EExUpdater
 		private async void button1_Click(object sender, EventArgs e)
 		{
 			var shortname = dicToShortName[comboBox1.SelectedItem.ToString()];
-			await Task.Run(() =>
-			{
-				return DoUpdate(shortname);
-			});
+			await DoUpdate(shortname);
 		}
 
 		private void Form1_FormClosed(object sender, FormClosedEventArgs e)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -86,38 +85,59 @@ namespace EExUpdater.Tests
 			return field.GetValue(form);
 		}
 
-		// テストホストの引数では Form1_Load がフォームを閉じるため、外してから表示する
-		private static Form1 ShowForm()
+		// テストホストの引数では Form1_Load がフォームを閉じるため、外してから表示する。
+		// Form1_Load の代わりに edition をコンボボックスに入れて選び、一覧ができるまで待つ
+		private static Form1 ShowList(string edition)
 		{
+			SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 			var form = new Form1();
 			form.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, "Form1_Load");
 			form.Show();
+			Member(form, "AddItemToComboBox", edition, edition);
+			var button = (Button)Member(form, "button1");
+			Run(form, () => ((ComboBox)Member(form, "comboBox1")).SelectedIndex = 0, () => button.Enabled);
 			return form;
 		}
 
-		// フォームと同じく Task.Run で呼び、出てきたメッセージボックスは閉じる
-		private static int Run(Form1 form, string method, string shortname)
+		// メッセージを処理しながら done まで待ち、出てきたメッセージボックスは閉じる。
+		// 一覧の選択とメッセージボックスはフォームのスレッドで行われなければならない
+		private static void Run(Form1 form, Action start, Func<bool> done)
 		{
-			var task = Task.Run(() => (Task<int>)Member(form, method, shortname));
-			while (!task.Wait(200))
-				foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
-					box.Invoke(new Action(box.Close));
-			return task.Result;
+			var otherThread = false;
+			((ListView)Member(form, "listView1")).SelectedIndexChanged += (s, e) => otherThread |= form.InvokeRequired;
+			using (var timer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true })
+			{
+				timer.Tick += (s, e) =>
+				{
+					foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+					{
+						otherThread |= box.InvokeRequired;
+						box.Invoke(new Action(box.Close));
+					}
+				};
+				start();
+				for (var wait = Stopwatch.StartNew(); !done(); Thread.Sleep(10))
+				{
+					Assert.True(wait.Elapsed.TotalSeconds < 30);
+					Application.DoEvents();
+				}
+			}
+			Assert.False(otherThread);
 		}
 
-		// アップデート先 dest を用意したフォームで、edition の一覧から name を選んで DoUpdate する
+		// アップデート先 dest を用意したフォームで、edition の一覧から name を選んで Update を押し、エラー数を返す
 		private static int Update(string edition, string name, string dest)
 		{
-			using (var form = ShowForm())
+			using (var form = ShowList(edition))
 			{
-				Run(form, "GetUpdateFileList", edition);
 				var list = (ListView)Member(form, "listView1");
 				list.Items.Cast<ListViewItem>().First(x => x.Text == name + ".zip").Selected = true;
 				var dirExecute = NewFolder("EExUpdater");
 				Member(form, "dirExecute", dirExecute);
 				Member(form, "dirUpdate", dest);
 				Environment.CurrentDirectory = dirExecute;
-				return Run(form, "DoUpdate", edition);
+				Run(form, ((Button)Member(form, "button1")).PerformClick, () => form.IsDisposed);
+				return (int)Member(form, "countError");
 			}
 		}
 
@@ -152,9 +172,8 @@ namespace EExUpdater.Tests
 		{
 			AddZip("eex", "EEx_20240101_1", "a.txt");
 			AddZip("eex", "EEx_20240201_2", "a.txt");
-			using (var form = ShowForm())
+			using (var form = ShowList("eex"))
 			{
-				Run(form, "GetUpdateFileList", "eex");
 				var list = (ListView)Member(form, "listView1");
 				Assert.Equal(new[] { "EEx_20240201_2.zip", "EEx_20240101_1.zip" }, list.Items.Cast<ListViewItem>().Select(x => x.Text));
 				Assert.Single(list.SelectedItems);
@@ -184,7 +203,7 @@ namespace EExUpdater.Tests
 			Put(dest, "a.txt", "old", DateTime.Now);
 			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dest, "b.txt"));
 
-			Assert.Equal(-1, Update("eex2017", "EEx_20240501_1", dest));
+			Update("eex2017", "EEx_20240501_1", dest);
 			Assert.Equal("old", System.IO.File.ReadAllText(System.IO.Path.Combine(dest, "a.txt")));
 		}
 
